@@ -445,7 +445,7 @@ namespace MaestroPressure
                 SetStatus(devices.Count > 0 ? "Выберите сопряжённый телефон." : "Сопряжённых устройств нет. Добавьте телефон в настройках Bluetooth.", devices.Count == 0);
             }
             catch (Exception ex) { if (!IsDisposed) SetStatus("Bluetooth. " + ex.Message, true); }
-            finally { if (!IsDisposed) ChangeTransport(); }
+            finally { if (!IsDisposed) ChangeTransport(false); }
         }
 
         void UseFields(bool pull)
@@ -513,6 +513,9 @@ namespace MaestroPressure
             working = true;
             syncButton.Enabled = false; saveButton.Enabled = false; disableAutoButton.Enabled = false;
             ChangeTransport();
+            // A timer sync passes the connection itself, so the key in use is noted before the
+            // exchange can renew it.
+            var usedKey = requested.key;
             if (manual) SetStatus(requested.mode == "wifi" ? "Ищу телефон в домашней сети…" : "Запрашиваю журнал у телефона…", false);
             try
             {
@@ -541,10 +544,9 @@ namespace MaestroPressure
                 if (IsDisposed || closing.IsCancellationRequested) return;
                 var deviceChanged = !string.Equals(requested.device, fresh.device, StringComparison.Ordinal);
                 requested.device = fresh.device;
-                // A timer sync writes the connection only when the phone identity changed, so
-                // routine refreshes do not rewrite the file; a renewed key from an automatic sync
-                // is kept in memory until then.
-                if (manual || deviceChanged) disk.SaveConnection(requested);
+                // A timer sync writes the connection only when the phone identity or the key
+                // changed, so routine refreshes do not rewrite the file.
+                if (manual || deviceChanged || requested.key != usedKey) disk.SaveConnection(requested);
                 connection = requested;
                 // The code box is cleared only if it still holds the code that was used, so digits
                 // typed during the sync are left alone.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace MaestroPressure.Tests
@@ -28,6 +29,11 @@ namespace MaestroPressure.Tests
                     if (match.Success) Code = match.Groups[1].Value;
                 }
             }
+            // The stand-in hands out a new key at the next fetch with the key.
+            public void RenewKey()
+            {
+                process.StandardInput.WriteLine("k");
+            }
             public void Dispose()
             {
                 process.Kill();
@@ -49,6 +55,43 @@ namespace MaestroPressure.Tests
                 Assert.Equal(kept, renewed);
                 // A phone that holds another key is not taken for ours.
                 Assert.Throws<PhoneNotFoundException>(() => Discovery.Find(new byte[32], CancellationToken.None));
+            }
+        }
+
+        /// <summary>
+        /// Mono's WindowsFormsSynchronizationContext posts to the thread that first made one, which
+        /// among the tests' threads need not be the one pumping this form.
+        /// </summary>
+        sealed class FormContext : SynchronizationContext
+        {
+            readonly Control form;
+            public FormContext(Control form) { this.form = form; }
+            public override void Post(SendOrPostCallback callback, object state) { form.BeginInvoke(callback, state); }
+        }
+
+        [Fact]
+        public void TimerSyncKeepsTheRenewedKeyOnDisk()
+        {
+            using (var phone = new Phone())
+            {
+                byte[] paired = null;
+                Link.Wifi(Discovery.Find(null, CancellationToken.None), null, CancellationToken.None, phone.Code, k => paired = k);
+                string folder = ProgramTests.NewFolder();
+                new Disk(folder).SaveConnection(new Connection { key = BitConverter.ToString(paired).Replace("-", ""), auto = true, mode = "wifi", device = "6f1c2d4e-8a3b-4c5d-9e7f-1a2b3c4d5e6f" });
+                phone.RenewKey();
+                using (var form = new Dashboard(new Disk(folder)))
+                {
+                    form.Show();
+                    SynchronizationContext.SetSynchronizationContext(new FormContext(form));
+                    // The first automatic sync starts about two seconds after the window opens.
+                    for (DateTime until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until && !ProgramTests.All(form).Any(c => c.Text.StartsWith("Журнал получен")); Thread.Sleep(50))
+                        Application.DoEvents();
+                    form.Close();
+                }
+                // After a restart the key on disk is the renewed one, and the phone takes it.
+                byte[] saved = Link.Key(new Disk(folder).LoadConnection().key);
+                Assert.NotEqual(paired, saved);
+                Assert.Equal(File.ReadAllBytes(ProgramTests.Sample), Link.Wifi(Discovery.Find(saved, CancellationToken.None), saved, CancellationToken.None, null, k => { }));
             }
         }
 

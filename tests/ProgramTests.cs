@@ -32,7 +32,7 @@ namespace MaestroPressure.Tests
                 Directory.GetFiles(output, "*.png").Select(Path.GetFileName).OrderBy(n => n));
         }
 
-        static IEnumerable<Control> All(Control parent)
+        internal static IEnumerable<Control> All(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         }

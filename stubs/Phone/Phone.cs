@@ -21,6 +21,7 @@ namespace PhoneStandIn
         static string code;
         static DateTime codeExpires;
         static byte[] key;
+        static bool renewKey;
 
         static int Main(string[] args)
         {
@@ -33,8 +34,11 @@ namespace PhoneStandIn
             new Thread(() => Serve(listener)) { IsBackground = true }.Start();
             Console.WriteLine("Телефон: журнал " + journalPath + ", TCP 127.0.0.1:" + port + ", поиск на UDP 45871.");
             NewCode();
-            // Enter gives a new code; with no console input the stand-in just keeps serving.
-            while (Console.ReadLine() != null) NewCode();
+            // Enter gives a new code and "k" a new key at the next fetch with the key, as the phone
+            // renews it; with no console input the stand-in just keeps serving.
+            for (string line; (line = Console.ReadLine()) != null;)
+                if (line == "k") lock (gate) renewKey = true;
+                else NewCode();
             Thread.Sleep(Timeout.Infinite);
             return 0;
         }
@@ -96,7 +100,17 @@ namespace PhoneStandIn
                     random.GetBytes(key);
                     Console.WriteLine("Сопряжение выполнено, выдан новый ключ.");
                 }
-                else if (request.Length == 33 && request[0] == 0 && key != null && Mac(key, challenge).SequenceEqual(proof)) secret = key;
+                else if (request.Length == 33 && request[0] == 0 && key != null && Mac(key, challenge).SequenceEqual(proof))
+                {
+                    secret = key;
+                    if (renewKey)
+                    {
+                        key = new byte[32];
+                        random.GetBytes(key);
+                        renewKey = false;
+                        Console.WriteLine("Ключ обновлён.");
+                    }
+                }
                 else
                 {
                     string reason = request.Length > 0 && request[0] == 1 ? "Код неверный, истёк или уже использован." : "Ключ не подходит. Выполните сопряжение заново.";
