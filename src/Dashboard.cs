@@ -18,10 +18,10 @@ namespace MaestroPressure
         readonly System.Windows.Forms.Timer refresh = new System.Windows.Forms.Timer { Interval = 1000 };
         readonly CancellationTokenSource closing = new CancellationTokenSource();
         readonly Label status = new Label();
-        Label primary, sessionMean, pulse, summary, syncHelp;
+        Label lastPressure, periodMean, pulse, summary, syncHelp;
         ComboBox period, transport, bluetooth;
         DataGridView readings, meds, taken;
-        TextBox rules, key;
+        TextBox rules, code;
         Button syncButton, saveButton, deviceButton, disableAutoButton;
         CheckBox auto;
         Trend trend;
@@ -270,8 +270,8 @@ namespace MaestroPressure
 
             var cards = new TableLayoutPanel { ColumnCount = 3, RowCount = 1, Margin = Padding.Empty };
             for (int i = 0; i < 3; i++) cards.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.333F));
-            primary = Card(cards, 0, "Последнее давление");
-            sessionMean = Card(cards, 1, "Среднее за период");
+            lastPressure = Card(cards, 0, "Последнее давление");
+            periodMean = Card(cards, 1, "Среднее за период");
             pulse = Card(cards, 2, "Средний пульс");
             AddRow(table, cards, SizeType.Absolute, 91);
             summary = Label("", 10F, Theme.Muted);
@@ -383,11 +383,11 @@ namespace MaestroPressure
             }));
             AddRow(table, bt, SizeType.Absolute, 46);
             AddRow(table, Label("Четыре цифры с телефона · только при сопряжении", 10F, Theme.Muted, true), SizeType.Absolute, 23);
-            key = new TextBox { MaxLength = 4, AccessibleName = "Четырёхзначный код связи", BackColor = Theme.Panel, ForeColor = Theme.Ink };
+            code = new TextBox { MaxLength = 4, AccessibleName = "Четырёхзначный код связи", BackColor = Theme.Panel, ForeColor = Theme.Ink };
             // Only digits and control keys such as Backspace are let through; pasted text can
             // still get in, so UseFields trims it and validates it.
-            key.KeyPress += delegate (object s, KeyPressEventArgs e) { if (!char.IsControl(e.KeyChar) && (e.KeyChar < '0' || e.KeyChar > '9')) e.Handled = true; };
-            AddRow(table, key, SizeType.Absolute, 30);
+            code.KeyPress += delegate (object s, KeyPressEventArgs e) { if (!char.IsControl(e.KeyChar) && (e.KeyChar < '0' || e.KeyChar > '9')) e.Handled = true; };
+            AddRow(table, code, SizeType.Absolute, 30);
             auto = new CheckBox { Text = "Обновлять автоматически, пока программа открыта", AutoSize = true };
             AddRow(table, auto, SizeType.Absolute, 31);
             var buttons = Buttons();
@@ -405,7 +405,7 @@ namespace MaestroPressure
         {
             // Any mode other than "bt", including null, is shown as Wi-Fi.
             transport.SelectedIndex = connection.mode == "bt" ? 1 : 0;
-            key.Clear();
+            code.Clear();
             auto.Checked = connection.auto;
             // A saved Bluetooth address of zero means none; otherwise a placeholder entry keeps
             // the saved choice until the list is searched again.
@@ -455,7 +455,7 @@ namespace MaestroPressure
             {
                 // An empty or whitespace code means "use the stored key"; otherwise the trimmed
                 // code is checked before any network work starts.
-                var pin = string.IsNullOrWhiteSpace(key.Text) ? null : key.Text.Trim();
+                var pin = string.IsNullOrWhiteSpace(code.Text) ? null : code.Text.Trim();
                 if (pin == null && string.IsNullOrEmpty(connection.key)) throw new ArgumentException("Нажмите «Получить код из 4 цифр» на телефоне и введите его здесь.");
                 if (pin != null) PairingClient.Validate(pin);
                 // The stored key and device identity are carried over; the pairing code is not
@@ -550,7 +550,7 @@ namespace MaestroPressure
                 connection = requested;
                 // The code box is cleared only if it still holds the code that was used, so digits
                 // typed during the sync are left alone.
-                if (pin != null && key.Text == pin) key.Clear();
+                if (pin != null && code.Text == pin) code.Clear();
                 // The grids are rebuilt only when the update stamp, report day or device differs,
                 // which keeps scroll position and selection across repeated automatic refreshes.
                 var renderJournal = journal == null || deviceChanged ||
@@ -597,7 +597,7 @@ namespace MaestroPressure
             trend.SetJournal(journal);
             if (journal == null)
             {
-                primary.Text = "—";
+                lastPressure.Text = "—";
                 rules.Text = "Синхронизируйте журнал с телефоном.";
                 RenderSummary();
                 return;
@@ -626,7 +626,7 @@ namespace MaestroPressure
             foreach (var t in journal.taken.OrderByDescending(x => x.ts))
                 taken.Rows.Add(t.day, Journal.LocalTime(t.ts).ToString("HH:mm"), t.time, t.name, t.dose);
             var latest = journal.readings.OrderByDescending(x => x.ts).FirstOrDefault();
-            primary.Text = latest == null ? "—" : latest.sys + " / " + latest.dia;
+            lastPressure.Text = latest == null ? "—" : latest.sys + " / " + latest.dia;
             var settings = journal.settings;
             var lines = new System.Collections.Generic.List<string>
             {
@@ -637,12 +637,12 @@ namespace MaestroPressure
                 "Лекарства  " + (settings.medAlerts ? "напоминания включены" : "напоминания выключены"),
                 ""
             };
-            foreach (var surroundings in new[] { "home", "hotel", "work" })
+            foreach (var placeKey in new[] { "home", "hotel", "work" })
             {
                 // The indexer means each of these three places must be in the settings, or a
                 // missing key will throw.
-                var place = settings.places[surroundings];
-                lines.Add(PlaceName(surroundings) + "  ·  " + (place.wifiConfigured ? "Wi-Fi сохранён" : "Wi-Fi не задан") +
+                var place = settings.places[placeKey];
+                lines.Add(PlaceName(placeKey) + "  ·  " + (place.wifiConfigured ? "Wi-Fi сохранён" : "Wi-Fi не задан") +
                     "  ·  " + (place.gpsConfigured ? "GPS сохранён, радиус " + place.radius + " м" : "GPS не задан") +
                     "  ·  " + PlaceMode(place.mode));
             }
@@ -672,7 +672,7 @@ namespace MaestroPressure
             if (journal == null)
             {
                 summary.Text = "Пока нет копии журнала. Откройте вкладку «Синхронизация».";
-                sessionMean.Text = "—"; pulse.Text = "—";
+                periodMean.Text = "—"; pulse.Text = "—";
                 return;
             }
             var days = period.SelectedIndex == 1 ? 30 : 7;
@@ -690,7 +690,7 @@ namespace MaestroPressure
             var morning = Statistics.For(selected.Where(r => r.Period == "morning"));
             var day = Statistics.For(selected.Where(r => r.Period == "day"));
             var evening = Statistics.For(selected.Where(r => r.Period == "evening"));
-            sessionMean.Text = all.Mean;
+            periodMean.Text = all.Mean;
             pulse.Text = all.Pulse;
             summary.Text = all.Count == 0 ? "Нет измерений за этот период." :
                 all.Count + " изм.    Диапазон  " + all.MinSys + "–" + all.MaxSys + " / " + all.MinDia + "–" + all.MaxDia +
