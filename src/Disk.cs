@@ -12,12 +12,12 @@ namespace MaestroPressure
     public sealed class Disk
     {
         public readonly string Folder;
-        private readonly string configuration;
+        private readonly string connectionFile;
         public Disk(string path)
         {
             Folder = path;
             Directory.CreateDirectory(path);
-            configuration = Path.Combine(path, "connection.bin");
+            connectionFile = Path.Combine(path, "connection.bin");
         }
         internal static JavaScriptSerializer Serializer()
         {
@@ -62,12 +62,12 @@ namespace MaestroPressure
         public Connection LoadConnection()
         {
             // With no saved settings, a default Connection is returned instead of an error.
-            if (!File.Exists(configuration)) return new Connection();
-            return Serializer().Deserialize<Connection>(System.Text.Encoding.UTF8.GetString(Decrypt(configuration)));
+            if (!File.Exists(connectionFile)) return new Connection();
+            return Serializer().Deserialize<Connection>(System.Text.Encoding.UTF8.GetString(Decrypt(connectionFile)));
         }
         public void SaveConnection(Connection connection)
         {
-            Save(configuration, System.Text.Encoding.UTF8.GetBytes(Serializer().Serialize(connection)));
+            Save(connectionFile, System.Text.Encoding.UTF8.GetBytes(Serializer().Serialize(connection)));
         }
         private string SnapshotFile(string id)
         {

@@ -47,13 +47,13 @@ namespace MaestroPressure
             using (Pen grid = new Pen(Theme.Pale))
             {
                 if (!data.Any(s => s.Count > 0)) { g.DrawString("После синхронизации здесь появится график.", Font, text, 18, 18); return; }
-                var use = data.Where(s => s.Count > 0).ToList();
+                var measuredDays = data.Where(s => s.Count > 0).ToList();
                 // Rounds down to a multiple of ten, but never higher than 60. For example, a
                 // minimum of 57 gives 50.
-                int min = Math.Min(60, use.Min(s => s.MinDia) / 10 * 10);
+                int min = Math.Min(60, measuredDays.Min(s => s.MinDia) / 10 * 10);
                 // Rounds up to a multiple of ten, but never lower than 160. For example, a maximum
                 // of 171 gives 180.
-                int max = Math.Max(160, (use.Max(s => s.MaxSys) + 9) / 10 * 10);
+                int max = Math.Max(160, (measuredDays.Max(s => s.MaxSys) + 9) / 10 * 10);
                 float left = 54, right = Width - 25, top = 25, bottom = Height - 46;
                 // Returns early when the control is too small to leave room for a plot.
                 if (right <= left || bottom <= top) return;
